@@ -243,7 +243,7 @@ public static class OutdatedModsFix {
             foreach (var ins in c.Body.Instructions) {
                 var mr = ins.Operand as MethodReference;
                 if (ins.OpCode == OpCodes.Call && mr != null && mr.Name == ".ctor"
-                    && ((MemberReference)mr.DeclaringType).FullName == ((MemberReference)originalBase).FullName) {
+                    && mr.DeclaringType.FullName == originalBase.FullName) {
                     ins.Operand = newCtor;
                 }
             }
